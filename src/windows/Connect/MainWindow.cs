@@ -1100,6 +1100,8 @@ namespace EllaRel.Windows
                     if (manual) MessageBox.Show(this, "You are up to date.\nInstalled: 1.0.16", "Connect updates");
                     return;
                 }
+                if (!manual && !updates.ShouldNotify(release.version)) return;
+                updates.Notified(release.version);
 
                 if (updateNotice != null) updateNotice.Close();
                 updateNotice = new Window
