@@ -98,6 +98,7 @@ namespace EllaRel.Windows
             HttpWebRequest request = WindowsUpdates.CreateRequest(Address + path);
             request.CookieContainer = cookies;
             request.ServicePoint.ConnectionLimit = 32;
+            request.ServicePoint.Expect100Continue = false;
             request.ServerCertificateValidationCallback = Trusted;
             try
             {
