@@ -145,7 +145,7 @@ namespace Connect.StandIn
                 bool signedIn;
                 lock (gate) signedIn = cookie != null && tokens.Contains(cookie.Value);
                 if (path != "/api/login" && !signedIn) throw new Refusal(401, "Sign in to continue.");
-                object result = await Route(path, body, context, cookie);
+                object result = path == "/api/remote/view" || path == "/api/remote/view-binary" ? await View(body, path.EndsWith("binary")) : Route(path, body, context, cookie);
                 if (result is byte[] packet) { output = packet; type = FramePacket.Mime; }
                 else output = Encoding.UTF8.GetBytes(json.Serialize(result));
             }
@@ -172,9 +172,8 @@ namespace Connect.StandIn
             return body.TryGetValue(key, out value) && value != null ? Convert.ToString(value) : null;
         }
 
-        private Task<object> Route(string path, Dictionary<string, object> body, HttpListenerContext context, Cookie cookie)
+        private object Route(string path, Dictionary<string, object> body, HttpListenerContext context, Cookie cookie)
         {
-            if (path == "/api/remote/view" || path == "/api/remote/view-binary") return View(body, path.EndsWith("binary"));
             lock (gate)
             {
                 switch (path)
@@ -184,37 +183,37 @@ namespace Connect.StandIn
                         string token = Guid.NewGuid().ToString("N");
                         tokens.Add(token);
                         context.Response.AppendHeader("Set-Cookie", "connect=" + token + "; Path=/; HttpOnly");
-                        return Task.FromResult<object>(new { user });
+                        return new { user };
                     case "/api/logout":
                         tokens.Remove(cookie.Value);
-                        return Task.FromResult<object>(new { });
+                        return new { };
                     case "/api/dashboard":
-                        foreach (Organization o in organizations) o.device_count = computers.Count(c => c.organization_id == o.id && !c.id.StartsWith("sos_"));
+                        CountSeats();
                         foreach (Computer c in computers.Where(c => c.status == "online")) c.last_seen = DateTime.UtcNow.ToString("o");
-                        return Task.FromResult<object>(new { user, devices = computers, organizations });
+                        return new { user, devices = computers, organizations };
                     case "/api/device-details":
                         Computer details = Find(Text(body, "id"));
                         string note;
                         notes.TryGetValue(details.id, out note);
-                        return Task.FromResult<object>(new
+                        return new
                         {
                             notes = note ?? "",
                             connectionMode = unattended.Contains(details.id) ? "unattended" : "attended",
                             metadata = new { deviceName = details.name.ToUpperInvariant().Replace(' ', '-'), osVersion = details.os, loggedInUser = "frontdesk", uptimeSeconds = 86400, unattendedEnabled = unattended.Contains(details.id) }
-                        });
+                        };
                     case "/api/device-update":
                         Computer updated = Find(Text(body, "id"));
                         if (string.IsNullOrWhiteSpace(Text(body, "name"))) throw new Refusal(400, "Enter a display name.");
                         updated.name = Text(body, "name").Trim();
                         updated.group_name = string.IsNullOrWhiteSpace(Text(body, "group")) ? "General" : Text(body, "group").Trim();
                         notes[updated.id] = Text(body, "notes") ?? "";
-                        return Task.FromResult<object>(new { updated.id });
+                        return new { updated.id };
                     case "/api/deployment-tokens":
                         Organization target = organizations.FirstOrDefault(o => o.id == Text(body, "organizationId")) ?? throw new Refusal(404, "Unknown organization.");
-                        target.device_count = computers.Count(c => c.organization_id == target.id && !c.id.StartsWith("sos_"));
+                        CountSeats();
                         if (!target.CanEnroll) throw new Refusal(409, "This organization has no available seat.");
                         string code = string.Join("-", Enumerable.Range(0, 3).Select(_ => random.Next(1000, 10000)));
-                        return Task.FromResult<object>(new { code, expiresAt = DateTime.UtcNow.AddHours(24).ToString("o"), group = Text(body, "group") ?? "General", connectionMode = Text(body, "connectionMode") == "unattended" ? "unattended" : "attended" });
+                        return new { code, expiresAt = DateTime.UtcNow.AddHours(24).ToString("o"), group = Text(body, "group") ?? "General", connectionMode = Text(body, "connectionMode") == "unattended" ? "unattended" : "attended" };
                     case "/api/sos/claim":
                         if (Text(body, "code") != SosCode) throw new Refusal(404, "This SOS code is not valid or has expired.");
                         Organization support = organizations.FirstOrDefault(o => o.id == Text(body, "organizationId")) ?? throw new Refusal(404, "Unknown organization.");
@@ -222,38 +221,43 @@ namespace Connect.StandIn
                         computers.Add(sos);
                         SosCode = NewSosCode();
                         Console.WriteLine("SOS code claimed by " + sos.name + "; the next SOS code is " + SosCode);
-                        return Task.FromResult<object>(new { deviceId = sos.id, sos.name });
+                        return new { deviceId = sos.id, sos.name };
                     case "/api/sos/release":
                         Computer released = Find(Text(body, "id"));
                         if (!released.id.StartsWith("sos_")) throw new Refusal(400, "Only SOS computers can be released.");
                         computers.Remove(released);
                         foreach (Session s in sessions.Values.Where(s => s.Computer == released)) Close(s, "The SOS session ended");
-                        return Task.FromResult<object>(new { });
+                        return new { };
                     case "/api/change-password":
                         if (Text(body, "currentPassword") != password) throw new Refusal(403, "The current password is incorrect.");
                         if ((Text(body, "newPassword") ?? "").Length < 10) throw new Refusal(400, "Enter a new password with at least 10 characters.");
                         password = Text(body, "newPassword");
                         tokens.RemoveWhere(t => t != cookie.Value);
                         foreach (Session s in sessions.Values) Close(s, "The account password changed");
-                        return Task.FromResult<object>(new { });
+                        return new { };
                     case "/api/remote/start":
-                        return Task.FromResult<object>(StartSession(body));
+                        return StartSession(body);
                     case "/api/remote/input":
-                        return Task.FromResult<object>(Active(body, out Session inputSession) ? Input(inputSession, body) : new { state = inputSession.State, reason = inputSession.Reason });
+                        return Active(body, out Session inputSession) ? Input(inputSession, body) : new { state = inputSession.State, reason = inputSession.Reason };
                     case "/api/remote/video-fallback":
                         Active(body, out Session fallback);
-                        return Task.FromResult<object>(new { state = fallback.State, reason = fallback.Reason });
+                        return new { state = fallback.State, reason = fallback.Reason };
                     case "/api/remote/stop":
                         Active(body, out Session stopped);
                         Close(stopped, "Disconnected by the controller");
-                        return Task.FromResult<object>(new { state = "closed" });
+                        return new { state = "closed" };
                     case "/api/remote/file":
-                        if (!Active(body, out Session fileSession)) return Task.FromResult<object>(new { state = fileSession.State, reason = fileSession.Reason });
-                        return Task.FromResult<object>(new { state = "active", file = FileOperation(fileSession, body.TryGetValue("request", out object request) ? request as Dictionary<string, object> : null) });
+                        if (!Active(body, out Session fileSession)) return new { state = fileSession.State, reason = fileSession.Reason };
+                        return new { state = "active", file = FileOperation(fileSession, body.TryGetValue("request", out object request) ? request as Dictionary<string, object> : null) };
                     default:
                         throw new Refusal(404, "Not found.");
                 }
             }
+        }
+
+        private void CountSeats()
+        {
+            foreach (Organization o in organizations) o.device_count = computers.Count(c => c.organization_id == o.id && !c.id.StartsWith("sos_"));
         }
 
         private string NewSosCode()

@@ -66,7 +66,7 @@ namespace EllaRel.Windows
 
         public Task<T> Send<T>(string path, object body = null)
         {
-            return Request(path, body, response => json.Deserialize<T>(new StreamReader(response.GetResponseStream(), Encoding.UTF8).ReadToEnd()));
+            return Request(path, body, response => json.Deserialize<T>(Text(response)));
         }
 
         public Task<Reply> Remote(string action, string sessionId, Dictionary<string, object> data = null)
@@ -77,7 +77,7 @@ namespace EllaRel.Windows
             {
                 string type = response.ContentType ?? "";
                 if (!type.StartsWith(FramePacket.Mime, StringComparison.OrdinalIgnoreCase) && !type.StartsWith(VideoPacket.Mime, StringComparison.OrdinalIgnoreCase))
-                    return json.Deserialize<Reply>(new StreamReader(response.GetResponseStream(), Encoding.UTF8).ReadToEnd());
+                    return json.Deserialize<Reply>(Text(response));
                 byte[] packet = FramePacket.Read(response.GetResponseStream());
                 byte[] payload;
                 if (type.StartsWith(VideoPacket.Mime, StringComparison.OrdinalIgnoreCase))
@@ -121,21 +121,26 @@ namespace EllaRel.Windows
             }
         }
 
+        private static string Text(WebResponse response)
+        {
+            using (StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8)) return reader.ReadToEnd();
+        }
+
         private ApiException Failure(HttpWebResponse response)
         {
             Dictionary<string, object> error = null;
-            try { error = json.DeserializeObject(new StreamReader(response.GetResponseStream(), Encoding.UTF8).ReadToEnd()) as Dictionary<string, object>; }
+            try { error = json.DeserializeObject(Text(response)) as Dictionary<string, object>; }
             catch (Exception) { }
             error = error ?? new Dictionary<string, object>();
-            Func<string, string> text = key => error.ContainsKey(key) && error[key] != null ? Convert.ToString(error[key]) : null;
+            Func<string, string> field = key => error.ContainsKey(key) && error[key] != null ? Convert.ToString(error[key]) : null;
             int limit;
-            int.TryParse(text("limit"), out limit);
-            return new ApiException((int)response.StatusCode, text("error") ?? response.StatusDescription)
+            int.TryParse(field("limit"), out limit);
+            return new ApiException((int)response.StatusCode, field("error") ?? response.StatusDescription)
             {
-                Reason = text("reason"),
-                SessionId = text("sessionId"),
-                Email = text("email"),
-                ComputerName = text("computerName"),
+                Reason = field("reason"),
+                SessionId = field("sessionId"),
+                Email = field("email"),
+                ComputerName = field("computerName"),
                 Limit = limit
             };
         }
