@@ -76,18 +76,14 @@ namespace EllaRel.Windows
             return Request("/api/remote/" + action, body, response =>
             {
                 string type = response.ContentType ?? "";
-                if (!type.StartsWith(FramePacket.Mime, StringComparison.OrdinalIgnoreCase) && !type.StartsWith(VideoPacket.Mime, StringComparison.OrdinalIgnoreCase))
+                bool video = type.StartsWith(VideoPacket.Mime, StringComparison.OrdinalIgnoreCase);
+                if (!video && !type.StartsWith(FramePacket.Mime, StringComparison.OrdinalIgnoreCase))
                     return json.Deserialize<Reply>(Text(response));
                 byte[] packet = FramePacket.Read(response.GetResponseStream());
                 byte[] payload;
-                if (type.StartsWith(VideoPacket.Mime, StringComparison.OrdinalIgnoreCase))
-                {
-                    Reply video = json.Deserialize<Reply>(VideoPacket.Decode(packet, out payload));
-                    video.rawVideoPacket = packet;
-                    return video;
-                }
-                Reply reply = json.Deserialize<Reply>(FramePacket.Decode(packet, out payload));
-                reply.rawFrame = payload.Length > 0 ? payload : null;
+                Reply reply = json.Deserialize<Reply>(video ? VideoPacket.Decode(packet, out payload) : FramePacket.Decode(packet, out payload));
+                if (video) reply.rawVideoPacket = packet;
+                else reply.rawFrame = payload.Length > 0 ? payload : null;
                 return reply;
             });
         }

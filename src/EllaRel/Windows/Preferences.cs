@@ -49,14 +49,14 @@ namespace EllaRel.Windows
 
         private static byte[] Scope(string address, string email, string pin)
         {
-            return Encoding.UTF8.GetBytes(address + "\n" + email + "\n" + pin);
+            return Encoding.UTF8.GetBytes(address + "\n" + email + "\n" + (pin ?? ""));
         }
 
         public bool TryGetPassword(string address, string email, string pin, out string password)
         {
             password = null;
             if (!RememberLogin || ProtectedPassword == null || address != Address || email != Email || (pin ?? "") != (Pin ?? "")) return false;
-            try { password = Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(ProtectedPassword), Scope(address, email, pin ?? ""), DataProtectionScope.CurrentUser)); }
+            try { password = Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(ProtectedPassword), Scope(address, email, pin), DataProtectionScope.CurrentUser)); }
             catch (CryptographicException) { return false; }
             return true;
         }
@@ -67,7 +67,7 @@ namespace EllaRel.Windows
             Pin = pin;
             Email = persist ? email : null;
             RememberLogin = persist;
-            ProtectedPassword = persist ? Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(password), Scope(address, email, pin ?? ""), DataProtectionScope.CurrentUser)) : null;
+            ProtectedPassword = persist ? Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(password), Scope(address, email, pin), DataProtectionScope.CurrentUser)) : null;
             Save();
         }
 
