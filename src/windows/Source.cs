@@ -186,7 +186,7 @@ public class SessionWindow : Window {
  async Task<Reply> RequestStart(string replacement=null) {
   string devicePassword=null;
   const int kMaxPasswordEntriesPerConnect=6;
-  for(int attempt=0;attempt<kMaxPasswordEntriesPerConnect;++attempt) {
+  for(int attempt=0;attempt<=kMaxPasswordEntriesPerConnect;++attempt) {
    if(ended||closing) throw new OperationCanceledException("Connection cancelled");
    Dictionary<string,object> request=new Dictionary<string,object> {
     {"deviceId",computer.id},{"clientCursor",true},{"videoCodec",WindowsVideoDecoder.Available?"h264":null}
@@ -204,6 +204,7 @@ public class SessionWindow : Window {
     devicePassword=null;
    }
    if(ended||closing) throw new OperationCanceledException("Connection cancelled");
+   if(attempt==kMaxPasswordEntriesPerConnect) break;
    devicePassword=AskDevicePassword(challenge.Reason=="device_password_invalid");
    if(devicePassword==null) throw new OperationCanceledException("Connection cancelled");
   }
