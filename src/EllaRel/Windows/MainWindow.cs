@@ -75,7 +75,7 @@ namespace EllaRel.Windows
             Border stripe = new Border { Height = 4, Background = Ui.Blue };
             DockPanel.SetDock(stripe, Dock.Top);
             root.Children.Add(stripe);
-            Button about = Ui.Button("About · 1.0.16");
+            Button about = Ui.Button("About · " + BuildInfo.Version);
             about.Click += (object sender, RoutedEventArgs args) => ShowAbout();
             about.Foreground = Ui.Muted;
             about.HorizontalAlignment = HorizontalAlignment.Center;
@@ -1095,9 +1095,9 @@ namespace EllaRel.Windows
             {
                 ReleaseInfo release = await updates.CheckAsync();
                 if (closing || sessions.Count > 0) return;
-                if (!ReleasePolicy.Newer(release.version, "1.0.16"))
+                if (!ReleasePolicy.Newer(release.version, BuildInfo.Version))
                 {
-                    if (manual) MessageBox.Show(this, "You are up to date.\nInstalled: 1.0.16", "Connect updates");
+                    if (manual) MessageBox.Show(this, "You are up to date.\nInstalled: " + BuildInfo.Version, "Connect updates");
                     return;
                 }
                 if (!manual && !updates.ShouldNotify(release.version)) return;
@@ -1119,7 +1119,7 @@ namespace EllaRel.Windows
                 StackPanel panel = new StackPanel { Margin = new Thickness(24) };
                 TextBlock message = new TextBlock
                 {
-                    Text = "Connect for Windows " + release.version + " is available.\nInstalled: 1.0.16\n\nChoose Update now to download, verify and install it. Saved account settings are kept, and Connect opens again when installation finishes.",
+                    Text = "Connect for Windows " + release.version + " is available.\nInstalled: " + BuildInfo.Version + "\n\nChoose Update now to download, verify and install it. Saved account settings are kept, and Connect opens again when installation finishes.",
                     TextWrapping = TextWrapping.Wrap,
                     Margin = new Thickness(0, 0, 0, 16)
                 };

@@ -168,7 +168,7 @@ public class SessionWindow : Window {
  string AskDevicePassword(bool incorrect) {
   Window dialog = new Window{Title="Computer access password",Owner=this,Width=430,SizeToContent=SizeToContent.Height,
   ResizeMode=ResizeMode.NoResize,WindowStartupLocation=WindowStartupLocation.CenterOwner,Background=Ui.Brush("#EFF6FC"),
-  Foreground=Ui.Brush("#14243E"),FontFamily=FontFamily,FontSize=14};
+  Foreground=Ui.Ink,FontFamily=FontFamily,FontSize=14};
   StackPanel panel=new StackPanel{Margin=new Thickness(24)};dialog.Content=panel;
   panel.Children.Add(new TextBlock{
    Text=(incorrect?"Incorrect password. Try again.\n\n":"")+
