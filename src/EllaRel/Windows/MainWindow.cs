@@ -390,7 +390,7 @@ namespace EllaRel.Windows
 
         private TreeViewItem FindRow(DependencyObject source)
         {
-            while (source != null && source != tree as DependencyObject)
+            while (source != null && source != tree)
             {
                 if (source is TreeViewItem row) return row.Tag is Computer ? row : null;
                 if (source is Button) return null;
@@ -881,7 +881,7 @@ namespace EllaRel.Windows
 
         private MenuItem StyledMenuItem(string title)
         {
-            MenuItem item = new MenuItem
+            return new MenuItem
             {
                 Header = title,
                 Foreground = Ui.Ink,
@@ -893,7 +893,6 @@ namespace EllaRel.Windows
                 FlowDirection = FlowDirection.LeftToRight,
                 HorizontalContentAlignment = HorizontalAlignment.Stretch
             };
-            return item;
         }
 
         private MenuItem TopMenu(string title)
@@ -906,7 +905,7 @@ namespace EllaRel.Windows
                 FontWeight = FontWeights.SemiBold,
                 VerticalAlignment = VerticalAlignment.Center
             };
-            MenuItem item = new MenuItem
+            return new MenuItem
             {
                 Header = label,
                 Foreground = Ui.Ink,
@@ -917,7 +916,6 @@ namespace EllaRel.Windows
                 FlowDirection = FlowDirection.LeftToRight,
                 VerticalContentAlignment = VerticalAlignment.Center
             };
-            return item;
         }
 
         private MenuItem ActionItem(string title, Action action)
@@ -1001,9 +999,8 @@ namespace EllaRel.Windows
                     windows.Items.Add(empty);
                     return;
                 }
-                foreach (SessionWindow existing in openSessions)
+                foreach (SessionWindow target in openSessions)
                 {
-                    SessionWindow target = existing;
                     string title = string.IsNullOrWhiteSpace(target.Title) ? "Remote session" : target.Title;
                     windows.Items.Add(ActionItem(title, () => {
                         target.Show();

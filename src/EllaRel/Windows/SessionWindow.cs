@@ -218,9 +218,8 @@ public class SessionWindow : Window {
   try {
   Reply result;
   try { result=await RequestStart(); }
-  catch(ApiException ex) {
-   if(ex.Status!=409 || ex.Reason!="concurrent_limit" || string.IsNullOrEmpty(ex.SessionId)) throw;
-   ApiException blocking=ex;
+  catch(ApiException blocking) {
+   if(blocking.Status!=409 || blocking.Reason!="concurrent_limit" || string.IsNullOrEmpty(blocking.SessionId)) throw;
    string who=string.IsNullOrWhiteSpace(blocking.Email)?"another user":blocking.Email;
    string where=string.IsNullOrWhiteSpace(blocking.ComputerName)?"another computer":blocking.ComputerName;
    var choice=MessageBox.Show(this,"All "+Math.Max(1,blocking.Limit)+" concurrent licenses are in use.\n\nConnected user: "+who+"\nComputer: "+where+"\n\nDisconnect that session and continue?","Concurrent license in use",MessageBoxButton.YesNo,MessageBoxImage.Question);
@@ -263,8 +262,7 @@ public class SessionWindow : Window {
    }
   } else {
    CloseVideo();
-   Reply captured=result;
-   bitmap=await Task.Run(()=>DecodeFrame(captured));
+   bitmap=await Task.Run(()=>DecodeFrame(result));
   }
   if(ended||closing||sessionId!=id||epoch!=recoveryEpoch||screenEpoch!=displayEpoch) return;
   if(bitmap==null) { sequence=result.sequence; return; }
@@ -364,9 +362,8 @@ public class SessionWindow : Window {
   try{
    string text=Clipboard.ContainsText()?Clipboard.GetText():"";
    if(text.Length==0||text.Length>16000){MessageBox.Show(this,L.T("Copy text up to 16,000 characters.","Copy text up to 16,000 characters."),L.T("Clipboard","Clipboard"));return;}
-   string sentText=text;
    Func<bool> confirmSend=()=>MessageBox.Show(this,L.T("Send the clipboard text to ","Send the clipboard text to ")+computer.name+L.T("? Do not send passwords or information you did not intend to share.","? Do not send passwords or information you did not intend to share."),L.T("Send text","Send text"),MessageBoxButton.YesNo,MessageBoxImage.Question)==MessageBoxResult.Yes;
-   SendConfirmedClipboard(sentText,confirmSend);
+   SendConfirmedClipboard(text,confirmSend);
   }catch{MessageBox.Show(this,L.T("The clipboard is busy. Try again.","The clipboard is busy. Try again."));}
   };panel.Children.Add(clipboard);
   files=SessionToolButton("\uE8B7","File transfer");files.IsEnabled=false;files.Click+=(s,e)=>{
