@@ -173,18 +173,18 @@ namespace EllaRel.Windows
                 error.Text = "";
                 int current = ++generation;
                 string plainPassword = password.Password;
-                string login_email = email.Text.Trim();
+                string loginEmail = email.Text.Trim();
                 bool persist = remember.IsChecked == true;
                 try {
                     Client api = new Client(address.Text, pin.Text);
-                    await api.Send<Reply>("/api/login", new { email = login_email, password = plainPassword });
+                    await api.Send<Reply>("/api/login", new { email = loginEmail, password = plainPassword });
                     Dashboard first = await api.Send<Dashboard>("/api/dashboard");
                     if (closing || current != generation) return;
                     client = api;
                     user = first.user;
                     computers = (first.devices ?? new Computer[0]).ToList();
                     string credentialWarning = "";
-                    try { preferences.StoreLogin(api.Address, login_email, api.Pin, plainPassword, persist); }
+                    try { preferences.StoreLogin(api.Address, loginEmail, api.Pin, plainPassword, persist); }
                     catch { credentialWarning = "Signed in, but the credentials could not be saved on this computer."; }
                     // Immediately make the app window unable to expose the same password later.
                     password.Clear();
@@ -239,14 +239,14 @@ namespace EllaRel.Windows
                 HorizontalAlignment = HorizontalAlignment.Right
             };
             MenuItem menu = new MenuItem { Header = "Account" };
-            MenuItem changePassword = new MenuItem { Header = "Manage customers and computers" };
-            changePassword.Click += (object sender, RoutedEventArgs args) => OpenPortal();
+            MenuItem manageAccount = new MenuItem { Header = "Manage customers and computers" };
+            manageAccount.Click += (object sender, RoutedEventArgs args) => OpenPortal();
             MenuItem forgetCredentials = new MenuItem { Header = "Remove saved credentials" };
             forgetCredentials.Click += (object sender, RoutedEventArgs args) => { try { preferences.ClearLogin(); feedback.Text = "Saved credentials removed"; } catch { feedback.Text = "Saved credentials could not be removed"; } };
             menu.Items.Add(forgetCredentials);
             MenuItem signOut = new MenuItem { Header = "Exit" };
             signOut.Click += async (object sender, RoutedEventArgs args) => await Logout();
-            menu.Items.Add(changePassword);
+            menu.Items.Add(manageAccount);
             menu.Items.Add(signOut);
             accountMenu.Items.Add(menu);
             DockPanel.SetDock(accountMenu, Dock.Right);
@@ -1021,7 +1021,7 @@ namespace EllaRel.Windows
 
         private void ShowAbout()
         {
-            UpdateAbout();
+            AboutDialog();
         }
 
         private void OpenPortal()
@@ -1030,7 +1030,7 @@ namespace EllaRel.Windows
             catch (Exception ex) { MessageBox.Show(this, ex.Message, L.T("Open portal", "Open portal")); }
         }
 
-        private void UpdateAbout()
+        private void AboutDialog()
         {
             Window dialog = new Window
             {

@@ -92,8 +92,8 @@ public class SessionWindow : Window {
  input.Interval=TimeSpan.FromMilliseconds(16); input.Tick+=async (s,e)=>{if(movement!=null){Queue(movement);movement=null;} await Flush();};
  watchdog.Interval=TimeSpan.FromSeconds(1); watchdog.Tick+=(s,e)=>CheckFrameWatchdog();
  screen.MouseMove+=(s,e)=>{if(CanInput()){Point p=e.GetPosition(screen);movement=InputGeometry.Pointer("move",p.X,p.Y,screen.ActualWidth,screen.ActualHeight);}};
- screen.MouseDown+=(s,e)=>{if(annotationMode.IsChecked==true){if(CanPoint()&&e.ChangedButton==MouseButton.Left){Dictionary<string,object> a=Pointer(e,"annotation");a["display"]=displays.SelectedItem is DisplayInfo?((DisplayInfo)displays.SelectedItem).id:wantedDisplay;Queue(a);}e.Handled=true;return;}if(!CanInput())return;int b=Button(e.ChangedButton);if(b<0)return;screen.Focus();screen.CaptureMouse();Dictionary<string,object> x=Pointer(e,"button");x["button"]=b;x["down"]=true;Queue(x);e.Handled=true;};
- screen.MouseUp+=(s,e)=>{if(!CanInput())return;int b=Button(e.ChangedButton);if(b<0)return;Dictionary<string,object> x=Pointer(e,"button");x["button"]=b;x["down"]=false;Queue(x);if(e.LeftButton==MouseButtonState.Released&&e.RightButton==MouseButtonState.Released&&e.MiddleButton==MouseButtonState.Released)CompletePointerGesture();e.Handled=true;};
+ screen.MouseDown+=(s,e)=>{if(annotationMode.IsChecked==true){if(CanPoint()&&e.ChangedButton==MouseButton.Left){Dictionary<string,object> a=Pointer(e,"annotation");a["display"]=displays.SelectedItem is DisplayInfo?((DisplayInfo)displays.SelectedItem).id:wantedDisplay;Queue(a);}e.Handled=true;return;}if(!CanInput())return;int b=ButtonIndex(e.ChangedButton);if(b<0)return;screen.Focus();screen.CaptureMouse();Dictionary<string,object> x=Pointer(e,"button");x["button"]=b;x["down"]=true;Queue(x);e.Handled=true;};
+ screen.MouseUp+=(s,e)=>{if(!CanInput())return;int b=ButtonIndex(e.ChangedButton);if(b<0)return;Dictionary<string,object> x=Pointer(e,"button");x["button"]=b;x["down"]=false;Queue(x);if(e.LeftButton==MouseButtonState.Released&&e.RightButton==MouseButtonState.Released&&e.MiddleButton==MouseButtonState.Released)CompletePointerGesture();e.Handled=true;};
  screen.MouseWheel+=(s,e)=>{if(!CanInput())return;Dictionary<string,object> x=Pointer(e,"wheel");x["delta"]=Math.Max(-1200,Math.Min(1200,e.Delta));Queue(x);e.Handled=true;};
  screen.PreviewKeyDown+=(s,e)=>{if(!CanInput())return;if(e.Key==Key.F11)return;int key=KeyInterop.VirtualKeyFromKey(e.Key==Key.System?e.SystemKey:e.Key);if(key>=8&&key<=222&&!e.IsRepeat)Queue(new Dictionary<string,object>{{"type","key"},{"key",key},{"down",true}});e.Handled=true;};
  screen.PreviewKeyUp+=(s,e)=>{if(!CanInput()||e.Key==Key.F11)return;int key=KeyInterop.VirtualKeyFromKey(e.Key==Key.System?e.SystemKey:e.Key);if(key>=8&&key<=222)Queue(new Dictionary<string,object>{{"type","key"},{"key",key},{"down",false}});e.Handled=true;};
@@ -145,7 +145,7 @@ public class SessionWindow : Window {
    PauseConnection();
   }
   }
-  int Button(MouseButton button) { switch(button) { case MouseButton.Right:return 2; case MouseButton.Middle:return 1; case MouseButton.Left:return 0; } return -1; }
+  int ButtonIndex(MouseButton button) { switch(button) { case MouseButton.Right:return 2; case MouseButton.Middle:return 1; case MouseButton.Left:return 0; } return -1; }
  Dictionary<string,object> Pointer(MouseEventArgs e,string type){Point p=e.GetPosition(screen);return InputGeometry.Pointer(type,p.X,p.Y,screen.ActualWidth,screen.ActualHeight);}
   void Queue(Dictionary<string,object> data){
   if(!active || ended) return;

@@ -20,7 +20,7 @@ internal sealed class WindowsVideoDecoder : IDisposable
     private BitmapSource Decode(byte[] packet)
     {
         Process current;
-        lock (gate) { if (disposed) throw new ObjectDisposedException(nameof(WindowsVideoDecoder)); if (packet == null || packet.Length < 10 || packet.Length > VideoPacket.MaxPacket) throw new IOException("Invalid video packet"); if (process == null) { var i = new ProcessStartInfo(Helper, "--decode " + Process.GetCurrentProcess().Id) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory }; process = Process.Start(i); process.ErrorDataReceived += (_, __) => { }; process.BeginErrorReadLine(); } current = process; }
+        lock (gate) { if (disposed) throw new ObjectDisposedException(nameof(WindowsVideoDecoder)); if (packet == null || packet.Length < 10 || packet.Length > VideoPacket.MaxPacket) throw new IOException("Invalid video packet"); if (process == null) { var startInfo = new ProcessStartInfo(Helper, "--decode " + Process.GetCurrentProcess().Id) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory }; process = Process.Start(startInfo); process.ErrorDataReceived += (_, __) => { }; process.BeginErrorReadLine(); } current = process; }
         using var timeout = new Timer(_ => Dispose(), null, 5000, Timeout.Infinite);
         var output = new BinaryWriter(current.StandardInput.BaseStream);
         var input = new BinaryReader(current.StandardOutput.BaseStream);
